@@ -7,8 +7,6 @@ using System.IO;
 
 using Oracle.ManagedDataAccess.Client;
 
-using ElredorEPLibrary;
-
 namespace QuavoVel
 {
     class CurrentEKBTime
@@ -195,7 +193,7 @@ ORDER  BY a.a5 DESC";
             }
             string assemblyFolderPath = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.ToString();
             // The configuration file is expected beside the executable.
-            configurationPath = assemblyFolderPath + @"\EPBatchFacility.xml";
+            configurationPath = Path.Combine(assemblyFolderPath, "EPBatchFacility.xml");
         }
 
         readonly bool back = false;
