@@ -7,7 +7,10 @@ namespace QuavoVel.Tests
 {
     /// <summary>
     /// Runs the built program as a process, as a batch job does, and checks what it prints and
-    /// its exit code. The process sees -9002 as 214 and -9001 as 215.
+    /// its exit code. The process sees -9002 as 214 and -9001 as 215. The calendar tests read the
+    /// sample that stubs/postgres.sh loads: month ids yyyy-MM from two months before the current
+    /// one to two after, the current month's weeks starting on days 1, 8, 15, 22 and 29, and
+    /// today's day yyyy-MM-dd.
     /// </summary>
     public class CurrentEKBTimeTests
     {
@@ -62,6 +65,69 @@ namespace QuavoVel.Tests
             Assert.Equal(2, lines.Length);
             Assert.Contains("nobody", lines[0]);
             Assert.Equal("Cannot determine current time [MONTH]", lines[1]);
+            Assert.Equal(CannotDetermine, exitCode);
+        }
+
+        [Fact]
+        public void LevelInAnyCasePrintsItsCurrentMember()
+        {
+            var (exitCode, output) = Run("ekb", "localhost/ekb", "month");
+
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM"), output.Trim());
+            Assert.Equal(0, exitCode);
+        }
+
+        [Theory]
+        [InlineData("MONTH+1", 1)]
+        [InlineData("MONTH-1", -1)]
+        public void OffsetPrintsTheMemberThatManyPeriodsAway(string descriptor, int months)
+        {
+            var (exitCode, output) = Run("ekb", "localhost/ekb", descriptor);
+
+            Assert.Equal(DateTime.Today.AddMonths(months).ToString("yyyy-MM"), output.Trim());
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void OffsetPastTheCalendarIsRejected()
+        {
+            // The sample ends two months after the current one.
+            var (exitCode, output) = Run("ekb", "localhost/ekb", "MONTH+3");
+
+            Assert.Equal(new[] { "Reference beyond defined Calendar", "Cannot determine current time [MONTH+3]" },
+                output.TrimEnd().Split('\n'));
+            Assert.Equal(CannotDetermine, exitCode);
+        }
+
+        [Fact]
+        public void ShowAllListsEveryLevelFarthestFromTheCoreFirst()
+        {
+            var (exitCode, output) = Run("ekb", "localhost/ekb", "SHOW_ALL");
+
+            string[] lines = output.Trim('\n').Split('\n');
+            Assert.Equal(string.Format("{0,-20}{1,-20}{2,10}", "Member", "Level", "Start Date"), lines[0]);
+            Assert.StartsWith(string.Format("{0,-20}{1,-20}", DateTime.Today.ToString("yyyy-MM"), "MONTH"), lines[2]);
+            Assert.StartsWith(string.Format("{0,-20}{1,-20}", DateTime.Today.ToString("yyyy-MM") + "-W" + ((DateTime.Today.Day + 6) / 7), "WEEK"), lines[3]);
+            Assert.StartsWith(string.Format("{0,-20}{1,-20}", DateTime.Today.ToString("yyyy-MM-dd"), "DAY"), lines[4]);
+            Assert.Equal(5, lines.Length);
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void WeekOfMonthPrintsThePositionOfTodaysWeek()
+        {
+            var (exitCode, output) = Run("ekb", "localhost/ekb", "WEEK_OF_MONTH");
+
+            Assert.Equal(((DateTime.Today.Day + 6) / 7).ToString(), output.Trim());
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void LevelWithoutCurrentMemberCannotBeDetermined()
+        {
+            var (exitCode, output) = Run("ekb", "localhost/ekb", "QUARTER");
+
+            Assert.Equal("Cannot determine current time [QUARTER]", output.Trim());
             Assert.Equal(CannotDetermine, exitCode);
         }
     }
