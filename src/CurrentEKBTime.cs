@@ -4,6 +4,7 @@ using System.Text;
 using System.Reflection;
 using EPBatchLibrary;
 using System.IO;
+using System.Globalization;
 
 using Oracle.ManagedDataAccess.Client;
 
@@ -276,10 +277,9 @@ ORDER  BY a.a5 DESC";
                     while (reader1.Read())
                     {
                         returnValue = reader1["id"].ToString();
-                        // Keeps only the date part of the rendered value. The date queries parse
-                        // it with the mask mm/dd/yyyy, so this relies on the date rendering in
-                        // that order.
-                        startDate = reader1["a5"].ToString().Split(' ')[0];
+                        // Rendered with the mask mm/dd/yyyy that the date queries parse it with,
+                        // whatever the machine's regional date format.
+                        startDate = ((DateTime)reader1["a5"]).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                     }
                     // An offset of 0 (as in "MONTH+0") returns the current member unchanged.
                     if (returnValue != string.Empty && this.offset > 0 && ( forward || back ))
@@ -324,6 +324,8 @@ ORDER  BY a.a5 DESC";
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                // The current member may already be set when the offset query fails.
+                returnValue = string.Empty;
             }
             finally
             {

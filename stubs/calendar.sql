@@ -11,12 +11,12 @@ CREATE TABLE level_definition
     distance_from_core  integer NOT NULL
 );
 
--- a5 is the member's start date.
+-- a5 is the member's start date; timestamp, as Oracle's DATE holds a time of day too.
 CREATE TABLE bembr4
 (
     member_tech_key    integer GENERATED ALWAYS AS IDENTITY PRIMARY KEY,
     id                 varchar(30) NOT NULL,
-    a5                 date NOT NULL,
+    a5                 timestamp(0) NOT NULL,
     level_def_tech_key integer NOT NULL REFERENCES level_definition
 );
 
@@ -52,7 +52,7 @@ FROM   generate_series(date_trunc('month', current_date) - interval '2 months',
 INSERT INTO bembrrel4
 SELECT w.member_tech_key, d.member_tech_key, 1, 0
 FROM   bembr4 d, bembr4 w
-WHERE  d.level_def_tech_key = 1 AND w.level_def_tech_key = 2 AND d.a5 BETWEEN w.a5 AND w.a5 + 6
+WHERE  d.level_def_tech_key = 1 AND w.level_def_tech_key = 2 AND d.a5 BETWEEN w.a5 AND w.a5 + interval '6 days'
 UNION ALL
 SELECT m.member_tech_key, w.member_tech_key, 2, 1
 FROM   bembr4 w, bembr4 m

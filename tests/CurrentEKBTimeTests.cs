@@ -19,10 +19,23 @@ namespace QuavoVel.Tests
 
         static (int ExitCode, string Output) Run(params string[] args)
         {
+            return RunUnder(null, args);
+        }
+
+        /// <summary>
+        /// Runs the program with LC_ALL set to the given locale, when there is one, so that it
+        /// renders dates in that locale's regional format.
+        /// </summary>
+        static (int ExitCode, string Output) RunUnder(string locale, params string[] args)
+        {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardOutput = true,
             };
+            if (locale != null)
+            {
+                start.Environment["LC_ALL"] = locale;
+            }
             // The program and EPBatchFacility.xml are copied beside the tests.
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "CurrentEKBTime.dll"));
             foreach (string arg in args)
@@ -78,11 +91,13 @@ namespace QuavoVel.Tests
         }
 
         [Theory]
-        [InlineData("MONTH+1", 1)]
-        [InlineData("MONTH-1", -1)]
-        public void OffsetPrintsTheMemberThatManyPeriodsAway(string descriptor, int months)
+        [InlineData("MONTH+1", 1, null)]
+        [InlineData("MONTH-1", -1, null)]
+        // A regional date format that is not month/day/year.
+        [InlineData("MONTH+1", 1, "sv_SE.UTF-8")]
+        public void OffsetPrintsTheMemberThatManyPeriodsAway(string descriptor, int months, string locale)
         {
-            var (exitCode, output) = Run("ekb", "localhost/ekb", descriptor);
+            var (exitCode, output) = RunUnder(locale, "ekb", "localhost/ekb", descriptor);
 
             Assert.Equal(DateTime.Today.AddMonths(months).ToString("yyyy-MM"), output.Trim());
             Assert.Equal(0, exitCode);
