@@ -266,20 +266,20 @@ ORDER  BY a.a5 DESC";
                         // Gives a 1-based position, so the third week listed returns "3". A week
                         // that is not in the list gives IndexOf -1, so "0" is returned. The
                         // finally block still closes the connection on this early return.
-                        int retCode = listofWeeks.IndexOf(curWeekId) + 1;
-                        return retCode.ToString();
+                        int weekOfMonth = listofWeeks.IndexOf(curWeekId) + 1;
+                        return weekOfMonth.ToString();
                     }
                     command.CommandText = currentMemberQuery;
                     command.Parameters.Add(new OracleParameter("levelName", level));
-                    OracleDataReader reader1 = command.ExecuteReader();
+                    OracleDataReader memberReader = command.ExecuteReader();
 
                     // If the query returns several rows, the last one read wins.
-                    while (reader1.Read())
+                    while (memberReader.Read())
                     {
-                        returnValue = reader1["id"].ToString();
+                        returnValue = memberReader["id"].ToString();
                         // Rendered with the mask mm/dd/yyyy that the date queries parse it with,
                         // whatever the machine's regional date format.
-                        startDate = ((DateTime)reader1["a5"]).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+                        startDate = ((DateTime)memberReader["a5"]).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                     }
                     // An offset of 0 (as in "MONTH+0") returns the current member unchanged.
                     if (returnValue != string.Empty && this.offset > 0 && ( forward || back ))
@@ -297,17 +297,17 @@ ORDER  BY a.a5 DESC";
                         command.Parameters.Clear();
                         command.Parameters.Add(new OracleParameter("startDate", startDate));
                         command.Parameters.Add(new OracleParameter("levelName", level));
-                        reader1 = command.ExecuteReader();
+                        memberReader = command.ExecuteReader();
 
-                        List<string> futureMembers = new List<string>();
+                        List<string> membersFromCurrent = new List<string>();
 
-                        while (reader1.Read())
+                        while (memberReader.Read())
                         {
-                            futureMembers.Add(reader1["id"].ToString());
+                            membersFromCurrent.Add(memberReader["id"].ToString());
                         }
                         // Example: with offset 3, at least four rows are needed. Otherwise the
                         // period asked for lies outside the calendar data.
-                        if (offset >= futureMembers.Count)
+                        if (offset >= membersFromCurrent.Count)
                         {
                             returnValue = string.Empty;
                             throw new Exception(@"Reference beyond defined Calendar");
@@ -316,7 +316,7 @@ ORDER  BY a.a5 DESC";
                         // is the current member and index offset is that many periods away. The
                         // future list is sorted ascending and the past list descending, so
                         // counting away from the current member works in both directions.
-                        returnValue = futureMembers[offset];
+                        returnValue = membersFromCurrent[offset];
 
                     }
                 }
