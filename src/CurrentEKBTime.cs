@@ -57,14 +57,13 @@ namespace QuavoVel
                     returnCode = (int)ReturnCode.CANNOT_DETERMINE;
                 }
             }
-            string clevel = "[" + levelArg + "]";
             switch (returnCode)
             {
                 case (int)ReturnCode.ARGUMENT_MISSING:
                     Console.WriteLine(@"Usage: [user] [data source] [level]");
                     break;
                 case (int)ReturnCode.CANNOT_DETERMINE:
-                    Console.WriteLine(@"Cannot determine current time " + clevel);
+                    Console.WriteLine(@"Cannot determine current time [" + levelArg + "]");
                     break;
                 default:
                     Console.WriteLine(calendarMember);
